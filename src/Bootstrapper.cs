@@ -8,12 +8,13 @@ using Microsoft.Deployment.WindowsInstaller;
 
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 
-using Brarebex.NoSpamProxy.Common;
 using Brarebex.NoSpamProxy.Setup.Settings;
 using Brarebex.NoSpamProxy.Setup.Tester;
 using Brarebex.NoSpamProxy.Setup.UI.Installer;
 
 using Action = System.Action;
+
+[assembly: BootstrapperApplication(typeof(Brarebex.NoSpamProxy.Setup.Bootstrapper))]
 
 namespace Brarebex.NoSpamProxy.Setup
 {
@@ -25,6 +26,8 @@ namespace Brarebex.NoSpamProxy.Setup
 		{
 			PopulateVariablesFromArguments();
 			Engine.Log(LogLevel.Verbose, "Running the NoSpamProxy Bootstrapper application.");
+
+			AppDomain.CurrentDomain.UnhandledException += this.CurrentDomainOnUnhandledException;
 
 			using (var settingsService = new SettingsService(this))
 			{
@@ -41,8 +44,6 @@ namespace Brarebex.NoSpamProxy.Setup
 					Dispatcher.Run();
 					settingsService.Bootstrapper.Stop(ActionResult.Success);
 				}
-
-				AppDomain.CurrentDomain.UnhandledException += this.CurrentDomainOnUnhandledException;
 			}
 		}
 

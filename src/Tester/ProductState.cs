@@ -1,0 +1,8 @@
+namespace Brarebex.NoSpamProxy.Setup.Tester
+{
+	public enum ProductState
+	{
+		None,
+		Installed
+	}
+}

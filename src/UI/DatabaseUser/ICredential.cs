@@ -1,0 +1,9 @@
+namespace Brarebex.NoSpamProxy.Setup.UI.DatabaseUser
+{
+    public interface ICredential
+    {
+        string? Username { get; }
+
+        string? Password { get; }
+    }
+}

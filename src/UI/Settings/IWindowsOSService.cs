@@ -1,0 +1,6 @@
+namespace Brarebex.NoSpamProxy.Setup.UI.Settings
+{
+    public interface IWindowsOSService
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Brarebex.NoSpamProxy.Setup.UI.Settings
+{
+    public enum InstallationType
+    {
+        Install,
+        Repair,
+        Upgrade
+    }
+}

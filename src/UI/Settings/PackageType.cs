@@ -1,0 +1,10 @@
+namespace Brarebex.NoSpamProxy.Setup.UI.Settings
+{
+    public enum PackageType
+    {
+        ExePackage,
+        MsiPackage,
+        MspPackage,
+        MsuPackage
+    }
+}
