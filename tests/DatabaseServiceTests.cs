@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
@@ -17,6 +19,15 @@ namespace Brarebex.NoSpamProxy.Setup.Tests
 	{
 		// Nothing listens on port 1 of the loopback address.
 		private const string ClosedServer = "tcp:127.0.0.1,1";
+
+		static DatabaseServiceTests()
+		{
+			// Registers the SQL Server ODBC driver stand-in (stubs/odbc) before the first enumeration
+			// reads the unixODBC settings.
+			var odbcFolder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+			File.WriteAllText(Path.Combine(odbcFolder, "odbcinst.ini"), "[SQL Server]\nDriver=" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libsqlserverodbc.so") + "\n");
+			Environment.SetEnvironmentVariable("ODBCSYSINI", odbcFolder);
+		}
 
 		private sealed class ListLogger : ILogger
 		{
@@ -51,6 +62,26 @@ namespace Brarebex.NoSpamProxy.Setup.Tests
 			{
 				using var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(sqlServerKey, true);
 				key.DeleteValue("InstalledInstances");
+			}
+		}
+
+		[Fact]
+		public async Task AvailableDatabases_ListsTheWholeNetworkServerNamesOfALongBrowseResult()
+		{
+			var serversFile = Path.GetTempFileName();
+			File.WriteAllLines(serversFile, Enumerable.Range(1, 1000).Select(i => $"NETSQL{i:0000}"));
+			Environment.SetEnvironmentVariable("SQL_NETWORK_SERVERS", serversFile);
+
+			try
+			{
+				var instances = await new DatabaseService(new ListLogger()).AvailableDatabases;
+
+				Assert.Contains("NETSQL0001", instances);
+				Assert.All(instances, name => Assert.Matches(@"^NETSQL\d{4}$", name));
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("SQL_NETWORK_SERVERS", null);
 			}
 		}
 

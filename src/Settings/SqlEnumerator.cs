@@ -93,11 +93,13 @@ namespace Brarebex.NoSpamProxy.Setup.Settings
                     {
                         var connString = outString.ToString();
                         Trace.WriteLine("SqlBrowseConnect() return string: " + connString);
-                        // Only the first {...} group is read. When no brace is present, the
-                        // Substring call throws.
+                        // Only the first {...} group is read. A list longer than the buffer is cut
+                        // off before its closing brace, so only its names up to the last comma are
+                        // whole; without an opening brace there is no list.
                         var start = connString.IndexOf("{", StringComparison.Ordinal) + 1;
-                        var count = connString.IndexOf("}", StringComparison.Ordinal) - start;
-                        var instanceName = connString.Substring(start, count);
+                        var end = connString.IndexOf("}", start, StringComparison.Ordinal);
+                        var count = (end < 0 ? connString.LastIndexOf(",", StringComparison.Ordinal) : end) - start;
+                        var instanceName = start > 0 && count > 0 ? connString.Substring(start, count) : string.Empty;
 
                         foreach (var name in instanceName.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Where(name => !servers.Contains(name)))
                         {

@@ -27,6 +27,7 @@ namespace Brarebex.NoSpamProxy.Setup.Tester
 
 			startProxyProcessAction();
 
+			RemotingServices.Disconnect(this);
 			ChannelServices.UnregisterChannel(serverProvider);
 			return _Sites;
 		}

@@ -42,7 +42,7 @@ namespace Brarebex.NoSpamProxy.Setup.Tester
 				{
 					var rootFolder = GetProcessPath("WindowsFeatureCheck.exe");
 
-					var proxyProcess = new Process
+					using var proxyProcess = new Process
 					{
 						StartInfo = new ProcessStartInfo(rootFolder, "-EnumWindowsFeatures")
 						{
@@ -86,7 +86,7 @@ namespace Brarebex.NoSpamProxy.Setup.Tester
 						engine.Log(LogLevel.Standard, $"Cannot find the path {rootFolder}.");
 					}
 
-					Process proxyProcess = new Process
+					using Process proxyProcess = new Process
 					{
 						StartInfo =
 						{
