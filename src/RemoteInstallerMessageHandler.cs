@@ -11,7 +11,7 @@ namespace Brarebex.NoSpamProxy.Setup
 {
 	public sealed class RemoteInstallerMessageHandler : IDisposable, IRemoteInstallerMessageHandler
 	{
-		private readonly CancellationTokenSource _CancellationToken = new CancellationTokenSource();
+		private readonly CancellationTokenSource _CancellationTokenSource = new CancellationTokenSource();
 
 		public RemoteInstallerMessageHandler()
 		{
@@ -26,7 +26,7 @@ namespace Brarebex.NoSpamProxy.Setup
 		{
 			using var stream = new NamedPipeServerStream(Id.ToString(), PipeDirection.In);
 			using var reader = new BinaryReader(stream);
-			var cancellationToken = _CancellationToken.Token;
+			var cancellationToken = _CancellationTokenSource.Token;
 
 			using var cancellationCallback = cancellationToken.Register(stream.Dispose);
 
@@ -62,7 +62,7 @@ namespace Brarebex.NoSpamProxy.Setup
 
 		public void Dispose()
 		{
-			_CancellationToken.Cancel();
+			_CancellationTokenSource.Cancel();
 		}
 	}
 }

@@ -99,9 +99,9 @@ namespace Brarebex.NoSpamProxy.Setup.Settings
                         var start = connString.IndexOf("{", StringComparison.Ordinal) + 1;
                         var end = connString.IndexOf("}", start, StringComparison.Ordinal);
                         var count = (end < 0 ? connString.LastIndexOf(",", StringComparison.Ordinal) : end) - start;
-                        var instanceName = start > 0 && count > 0 ? connString.Substring(start, count) : string.Empty;
+                        var instanceNames = start > 0 && count > 0 ? connString.Substring(start, count) : string.Empty;
 
-                        foreach (var name in instanceName.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Where(name => !servers.Contains(name)))
+                        foreach (var name in instanceNames.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Where(name => !servers.Contains(name)))
                         {
                             servers.Add(name);
                         }

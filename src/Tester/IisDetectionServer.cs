@@ -14,7 +14,7 @@ namespace Brarebex.NoSpamProxy.Setup.Tester
 
 		public IEnumerable<WebSite> Execute(Func<bool> startProxyProcessAction)
 		{
-			var serverProvider = new IpcChannel(
+			var channel = new IpcChannel(
 				new Hashtable
 				{
 					{"portName", "BrarebexMailGatewaySetup"}, {"exclusiveAddressUse", false}
@@ -22,13 +22,13 @@ namespace Brarebex.NoSpamProxy.Setup.Tester
 				null,
 				null);
 
-			ChannelServices.RegisterChannel(serverProvider, true);
+			ChannelServices.RegisterChannel(channel, true);
 			RemotingServices.Marshal(this, "IISDetection");
 
 			startProxyProcessAction();
 
 			RemotingServices.Disconnect(this);
-			ChannelServices.UnregisterChannel(serverProvider);
+			ChannelServices.UnregisterChannel(channel);
 			return _Sites;
 		}
 

@@ -40,11 +40,11 @@ namespace Brarebex.NoSpamProxy.Setup.Tester
 		{
 			return Task.Run(() =>
 				{
-					var rootFolder = GetProcessPath("WindowsFeatureCheck.exe");
+					var processPath = GetProcessPath("WindowsFeatureCheck.exe");
 
 					using var proxyProcess = new Process
 					{
-						StartInfo = new ProcessStartInfo(rootFolder, "-EnumWindowsFeatures")
+						StartInfo = new ProcessStartInfo(processPath, "-EnumWindowsFeatures")
 						{
 							RedirectStandardOutput = true,
 							UseShellExecute = false,
@@ -79,18 +79,18 @@ namespace Brarebex.NoSpamProxy.Setup.Tester
 
 				return iisDetectionServer.Execute(() =>
 				{
-					string rootFolder = GetProcessPath("IISDetection.exe");
+					string processPath = GetProcessPath("IISDetection.exe");
 
-					if (!File.Exists(rootFolder))
+					if (!File.Exists(processPath))
 					{
-						engine.Log(LogLevel.Standard, $"Cannot find the path {rootFolder}.");
+						engine.Log(LogLevel.Standard, $"Cannot find the path {processPath}.");
 					}
 
 					using Process proxyProcess = new Process
 					{
 						StartInfo =
 						{
-							FileName = rootFolder,
+							FileName = processPath,
 							UseShellExecute = true,
 							CreateNoWindow = true
 						},
