@@ -51,7 +51,7 @@ namespace Brarebex.NoSpamProxy.Setup
 				Name = GetAttribute(bundleProperties, "DisplayName");
 				_LogVariable = GetAttribute(bundleProperties, "LogPathVariable");
 
-				_Packages = ParsePackagesFromXml(navigator).ToList().ToDictionary(e => e.Id);
+				_Packages = ParsePackagesFromXml(navigator).ToDictionary(e => e.Id);
 			}
 		}
 

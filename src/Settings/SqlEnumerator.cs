@@ -26,7 +26,7 @@ namespace Brarebex.NoSpamProxy.Setup.Settings
         /// </summary>
         public static IReadOnlyCollection<string> EnumerateSqlInstances()
         {
-            var outLen = (short)0;
+            short outLen = 0;
             var servers = new List<string>();
 
             var instances = RegistryReader.ReadStringArrayKey(@"SOFTWARE\Microsoft\Microsoft SQL Server", "InstalledInstances");
